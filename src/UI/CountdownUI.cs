@@ -141,7 +141,7 @@ namespace EffectTimer.UI
 
             // The prefab and its text component come through the reflection helpers; either may be
             // null if the prefab or its text is missing.
-            object prefab = GameReflection.GetNameTagPrefab(manager);
+            NameTagUi prefab = GameReflection.GetNameTagPrefab(manager);
             TextMeshProUGUI text = GameReflection.GetNameTagText(prefab);
             if (text == null || text.font == null)
             {

@@ -81,9 +81,9 @@ namespace EffectTimer.UI
         /// One pool per display style. A frame is bracketed by BeginFrame on all three pools and by
         /// TrimUnusedAll, and views are drawn only from the pool that matches the current style.
         /// </summary>
-        private readonly TimerViewPool<RadialWheelView> wheelPool = new TimerViewPool<RadialWheelView>(initialCapacity: 48);
-        private readonly TimerViewPool<TimerBarView> barPool = new TimerViewPool<TimerBarView>(initialCapacity: 48);
-        private readonly TimerViewPool<CountdownTimerView> countdownPool = new TimerViewPool<CountdownTimerView>(initialCapacity: 48);
+        private readonly TimerViewPool<RadialWheelView> wheelPool = new TimerViewPool<RadialWheelView>(maxPoolSize: 48);
+        private readonly TimerViewPool<TimerBarView> barPool = new TimerViewPool<TimerBarView>(maxPoolSize: 48);
+        private readonly TimerViewPool<CountdownTimerView> countdownPool = new TimerViewPool<CountdownTimerView>(maxPoolSize: 48);
         // Reusable scratch buffers — the per-frame snapshot array is copied into
         // here after EvaluateAll(), and the active-states list is filled from it.
         // Reused on every frame to avoid allocating new arrays/lists per player.
