@@ -214,6 +214,7 @@ namespace UnityEngine
 
         private void MarkDestroyed()
         {
+            isDestroyed = true;
             foreach (Transform child in transform.Children)
             {
                 child.gameObject.MarkDestroyed();
@@ -221,6 +222,11 @@ namespace UnityEngine
 
             foreach (Component component in Components)
             {
+                if (component.isDestroyed)
+                {
+                    continue;
+                }
+
                 if (component is Behaviour behaviour && behaviour.awoken)
                 {
                     behaviour.SendMessageToSelf("OnDestroy");
@@ -228,8 +234,6 @@ namespace UnityEngine
 
                 component.isDestroyed = true;
             }
-
-            isDestroyed = true;
         }
 
         private void CollectInChildren<T>(List<T> found, bool includeInactive)
