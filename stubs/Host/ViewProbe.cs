@@ -26,6 +26,7 @@ namespace EffectTimer.Host
 
         public sealed class TimerViewInfo
         {
+            public MonoBehaviour View { get; set; }
             public bool InHud { get; set; }
             public PlayerInfo Player { get; set; }
             public EffectStateId State { get; set; }
@@ -69,6 +70,7 @@ namespace EffectTimer.Host
                 bool inHud = view.transform.parent == null || view.transform.parent.name != WorldContainerName;
                 views.Add(new TimerViewInfo
                 {
+                    View = view,
                     InHud = inHud,
                     Player = entry.Value.Player,
                     State = entry.Value.State,
