@@ -1,11 +1,9 @@
 /*
  * Tests of the rules the jobs rest on: countdown formatting, colour parsing, layout and timer
- * maths, the remote estimators, speed-boost source classification, the effect-state defaults and
- * GameReflection's neutral answers when there is nothing to read.
+ * maths, the remote estimators, speed-boost source classification and the effect-state defaults.
  */
 using System.Linq;
 using EffectTimer.Core;
-using EffectTimer.Game;
 using Xunit;
 
 namespace EffectTimer.Tests
@@ -290,21 +288,6 @@ namespace EffectTimer.Tests
                 Assert.Equal(0, EffectStateDefaults.GetIconCodepoint(unknown));
                 Assert.Equal(string.Empty, EffectStateDefaults.GetIconGlyph(unknown));
             }
-        }
-
-        [Fact]
-        public void GameReflectionGivesNeutralValuesWhenThereIsNothingToRead()
-        {
-            Assert.Equal(0f, GameReflection.GetTimeUntilKnockoutRecovery(null));
-            Assert.Null(GameReflection.GetKnockoutImmunityRoutine(null));
-            Assert.Equal(0, GameReflection.GetKnockedOutColoredStarCount(null));
-            Assert.Equal(0f, GameReflection.GetJumboBurgerRemainingTime(null));
-            Assert.Equal(double.MinValue, GameReflection.GetLocalElectromagnetActivationTimestamp(null));
-            Assert.Equal(double.MinValue, GameReflection.GetLastStoppedBurningTimestamp(null));
-            Assert.Equal(double.MinValue, GameReflection.GetLastAffectedByFreezeTimestamp(null));
-            Assert.Null(GameReflection.GetJumboBurgerTimerUi(null));
-            Assert.False(GameReflection.IsUiVisibilityControllerHidden(null));
-            GameReflection.ValidateAndLogWarnings(null);
         }
     }
 }

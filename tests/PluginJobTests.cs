@@ -67,7 +67,7 @@ namespace EffectTimer.Tests
         [Fact]
         public void Settings_UseTheSavedValue_AndAChangeRaisesConfigChangedAndRestylesTheTimers()
         {
-            Start(2, "[2. Local Player]", "DisplayStyle = Wheel");
+            Start(2, false, "[2. Local Player]", "DisplayStyle = Wheel");
             var config = (EffectTimerConfig)typeof(Plugin).GetField("config", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(World.Plugin);
             int changes = 0;
             config.ConfigChanged += () => changes++;
@@ -96,6 +96,26 @@ namespace EffectTimer.Tests
             Assert.Equal("4.8", Single(Above("remote2"), EffectStateId.SpeedBoost).Text);
             Step("koboost remote3");
             Assert.Equal("2.8", Single(Above("remote3"), EffectStateId.SpeedBoost).Text);
+        }
+
+        [Fact]
+        public void SpeedBoost_OfTheSmallerTeamLastsTheFactorLonger_LocallyAndAsARemoteEstimate()
+        {
+            Start(4);
+            Step("team local blue");
+            Step("team remote1 blue");
+            Step("team remote2 orange");
+            Step("team remote3 orange");
+            Step("team remote4 orange");
+
+            Step("coffee local");
+            Step("coffee remote1");
+            Step("coffee remote2");
+
+            Step("seconds 3");
+            Assert.Equal("8.5", Single(Hud, EffectStateId.SpeedBoost).Text);
+            Assert.Equal("8.7", Single(Above("remote1"), EffectStateId.SpeedBoost).Text);
+            Assert.Equal("4.8", Single(Above("remote2"), EffectStateId.SpeedBoost).Text);
         }
 
         [Fact]
@@ -140,6 +160,19 @@ namespace EffectTimer.Tests
             Step("seconds 2");
             Assert.Equal("1.8", Single(Above("remote1"), EffectStateId.Frozen).Text);
 
+            Step("freeze remote1");
+
+            Assert.Equal("3.8", Single(Above("remote1"), EffectStateId.Frozen).Text);
+        }
+
+        [Fact]
+        public void Frozen_OnTheServer_AFreezerHitOnTheFrozenPlayerRefreezesFromTheGamesTimestamp()
+        {
+            Start(2, true);
+            Assert.True(World.Remotes[0].AsHittable.isServer);
+
+            Step("freeze remote1");
+            Step("seconds 2");
             Step("freeze remote1");
 
             Assert.Equal("3.8", Single(Above("remote1"), EffectStateId.Frozen).Text);
@@ -217,6 +250,21 @@ namespace EffectTimer.Tests
 
             Step("set 3.Enabled false");
             Assert.Empty(Above("remote1"));
+        }
+
+        [Fact]
+        public void WorldSpace_AnOccludedPlayersTimersFadeOutAfterTheDelay_AndComeBackWhenItIsSeen()
+        {
+            Start();
+            Step("freeze remote1");
+
+            Step("occlude remote1 on");
+            Assert.Single(Above("remote1"));
+            Step("seconds 0.5");
+            Assert.Empty(Above("remote1"));
+
+            Step("occlude remote1 off");
+            Assert.Single(Above("remote1"));
         }
 
         [Fact]

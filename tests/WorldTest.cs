@@ -27,7 +27,7 @@ namespace EffectTimer.Tests
         /// Writes the given .cfg lines first, when there are any, as a person editing the file
         /// before the run.
         /// </summary>
-        protected void Start(int remotes = 2, params string[] savedConfig)
+        protected void Start(int remotes = 2, bool server = false, params string[] savedConfig)
         {
             if (savedConfig.Length > 0)
             {
@@ -35,7 +35,7 @@ namespace EffectTimer.Tests
                 File.WriteAllLines(ConfigPath, savedConfig);
             }
 
-            World = HostWorld.Start(configFolder, remotes);
+            World = HostWorld.Start(configFolder, remotes, server);
             World.RunFrames(1);
         }
 

@@ -298,10 +298,18 @@ public sealed class PlayerMovement : NetworkBehaviour
     public float GetEffectiveCharacterScale() => transform.localScale.y;
 
     /// <summary>
-    /// Adds to the remaining boost up to the maximum and plays the boost effects.
+    /// Adds to the remaining boost up to the maximum and plays the boost effects. Under the match
+    /// rule, a player on the smaller team gets TeamModeSmallerTeamSpeedBoostFactor times the boost.
     /// </summary>
     public void ApplySpeedBoost(float duration)
     {
+        Team team = PlayerInfo.GetEffectiveTeam();
+        if (team != Team.Undecided && MatchSetupRules.GetValueAsBool(MatchSetupRules.Rule.TeamModeSmallerTeamSpeedBoost)
+            && CourseManager.GetPlayerCountOnTeam(team, false) < CourseManager.GetPlayerCountOnTeam(team.GetOpposingTeam(), false))
+        {
+            duration *= GameManager.PlayerMovementSettings.TeamModeSmallerTeamSpeedBoostFactor;
+        }
+
         SpeedBoostRemainingTime = Math.Min(SpeedBoostRemainingTime + duration, GameManager.PlayerMovementSettings.MaxSpeedBoostDuration);
         StatusEffects.Add(StatusEffect.SpeedBoost);
         PlaySpeedBoostEffectsInternal();

@@ -23,6 +23,7 @@ namespace EffectTimer.Host
 
         private readonly List<GameObject> sceneObjects = new List<GameObject>();
         private int nextItemUseId = 1;
+        private bool isServer;
 
         private HostWorld()
         {
@@ -36,9 +37,13 @@ namespace EffectTimer.Host
 
         public IEnumerable<PlayerInfo> Players => new[] { Local }.Concat(Remotes);
 
-        public static HostWorld Start(string configFolder, int remoteCount = 2)
+        /// <summary>
+        /// With server true this machine runs the match: isServer is set on the players' network
+        /// components.
+        /// </summary>
+        public static HostWorld Start(string configFolder, int remoteCount = 2, bool server = false)
         {
-            var world = new HostWorld();
+            var world = new HostWorld { isServer = server };
             ViewProbe.Install();
 
             // BepInEx: the chainloader's manager object with the plug-in added to it.
@@ -123,6 +128,15 @@ namespace EffectTimer.Host
         public void ActivateShield(PlayerInfo player) => player.ActivateElectromagnetShield(new ItemUseId(nextItemUseId++));
 
         /// <summary>
+        /// Puts the player on a team and turns on the match rule that boosts the smaller team.
+        /// </summary>
+        public void SetTeam(PlayerInfo player, Team team)
+        {
+            player.SetTeam(team);
+            MatchSetupRules.SetValue(MatchSetupRules.Rule.TeamModeSmallerTeamSpeedBoost, 1f);
+        }
+
+        /// <summary>
         /// Sets a setting as a person editing it while the game runs; "2.DisplayStyle" names the
         /// DisplayStyle key of the section whose name starts with "2.". False when no such entry.
         /// </summary>
@@ -186,8 +200,9 @@ namespace EffectTimer.Host
             player.transform.position = position;
             player.AddComponent<Entity>();
             PlayerInfo info = player.AddComponent<PlayerInfo>();
-            player.AddComponent<PlayerMovement>();
-            player.AddComponent<Hittable>();
+            info.isServer = isServer;
+            player.AddComponent<PlayerMovement>().isServer = isServer;
+            player.AddComponent<Hittable>().isServer = isServer;
             player.AddComponent<PlayerGolfer>();
             player.AddComponent<PlayerInventory>();
             player.AddComponent<PlayerOcclusion>();

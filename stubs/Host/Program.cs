@@ -5,7 +5,7 @@
  * and whether the game's own speed-boost wheel and giant-form bars show. An unknown line is
  * reported and skipped.
  *
- *   dotnet run --project stubs/Host -- [script] [--config <folder>] [--remotes <count>]
+ *   dotnet run --project stubs/Host -- [script] [--config <folder>] [--remotes <count>] [--server]
  */
 using System;
 using System.Collections.Generic;
@@ -26,6 +26,8 @@ namespace EffectTimer.Host
   freeze <player>                       Freezer hit (refreezes a frozen player)
   chill|giant|shield|burn <player>      chilled, giant form, electromagnet shield, on fire
   spectate <player> | stopspectate      spectating
+  team <player> blue|orange             join a team (turns on the smaller team's speed boost rule)
+  occlude <player> on|off               the player goes out of sight or is seen again
   set <n>.<Key> <value>                 change a setting of section n, e.g. set 2.DisplayStyle Bar
   print                                 show the current view";
 
@@ -34,6 +36,7 @@ namespace EffectTimer.Host
             string scriptPath = null;
             string configFolder = Path.Combine("run", "config");
             int remotes = 2;
+            bool server = false;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--config" && i + 1 < args.Length)
@@ -43,6 +46,10 @@ namespace EffectTimer.Host
                 else if (args[i] == "--remotes" && i + 1 < args.Length)
                 {
                     remotes = int.Parse(args[++i], CultureInfo.InvariantCulture);
+                }
+                else if (args[i] == "--server")
+                {
+                    server = true;
                 }
                 else if (args[i] == "--help")
                 {
@@ -56,7 +63,7 @@ namespace EffectTimer.Host
             }
 
             TextReader script = scriptPath != null ? new StreamReader(scriptPath) : Console.In;
-            using (HostWorld world = HostWorld.Start(configFolder, remotes))
+            using (HostWorld world = HostWorld.Start(configFolder, remotes, server))
             {
                 Console.WriteLine($"Settings file: {world.Config.ConfigFilePath}");
                 world.RunFrames(1);
@@ -177,6 +184,22 @@ namespace EffectTimer.Host
                 case "shield": world.ActivateShield(player); break;
                 case "burn": player.AsHittable.SetOnFire(); break;
                 case "spectate": PlayerSpectator.SetLocalPlayerSpectatingTarget(player); break;
+                case "team":
+                    if (words.Length < 3 || !Enum.TryParse(words[2], true, out Team team) || team == Team.Undecided)
+                    {
+                        return "expected blue or orange";
+                    }
+
+                    world.SetTeam(player, team);
+                    break;
+                case "occlude":
+                    if (words.Length < 3 || (words[2] != "on" && words[2] != "off"))
+                    {
+                        return "expected on or off";
+                    }
+
+                    player.Occlusion.SetOccluded(words[2] == "on");
+                    break;
                 default: return "unknown line";
             }
 
