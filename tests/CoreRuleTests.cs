@@ -106,6 +106,10 @@ namespace EffectTimer.Tests
             Assert.Equal(0.5f, At(30f, occluded: true, sinceVisible: 0.35f).Alpha, Precision);
             Assert.True(At(30f, occluded: true, sinceVisible: 0.6f).IsCulled);
 
+            // Equal fade distances and a zero fade duration are steps, not reversed ones.
+            Assert.Equal(1f, LayoutMath.ComputeWorldVisibility(30f, 5f, 10f, 50f, 0.4f, 60f, 60f, true, 0.1f, 0.2f, 0f).Alpha, Precision);
+            Assert.True(LayoutMath.ComputeWorldVisibility(30f, 5f, 10f, 50f, 0.4f, 60f, 60f, true, 0.3f, 0.2f, 0f).IsCulled);
+
             Assert.False(LayoutMath.IsValidProjectedScreenPoint(1f, 1f, 0.03f, 0.01f));
             Assert.False(LayoutMath.IsValidProjectedScreenPoint(1f, 1f, 0.5f, 1f));
             Assert.True(LayoutMath.IsValidProjectedScreenPoint(1f, 1f, 0.06f));

@@ -173,13 +173,13 @@ namespace EffectTimer.Core
             float computedScale = Lerp(1f, minScale, scaleT);
 
             // 4. Compute distance/occlusion alpha
-            float alpha = InverseLerpClamped(fadeEndDistance, fadeStartDistance, distance);
+            float alpha = 1f - InverseLerpClamped(fadeStartDistance, fadeEndDistance, distance);
             // Alpha is 1 up to fadeStartDistance and falls to 0 at fadeEndDistance. While
             // occluded, it is also multiplied by a factor that holds at 1 through occlusionDelay
             // and reaches 0 at delay plus duration.
             if (isOccluded)
             {
-                float fadeProgress = InverseLerpClamped(fadeTotal, occlusionDelay, timeSinceVisible);
+                float fadeProgress = 1f - InverseLerpClamped(occlusionDelay, fadeTotal, timeSinceVisible);
                 alpha *= fadeProgress;
             }
 
