@@ -76,8 +76,8 @@ namespace EffectTimer.Config
         /// by the enum value, not by loop position. A state id above 10 would fall into the
         /// out-of-range branches of IsStateEnabled and GetStateColor.
         /// </summary>
-        private readonly ConfigEntry<bool>[] stateEnabledEntries = new ConfigEntry<bool>[11];
-        private readonly ConfigEntry<Color>[] stateColorEntries = new ConfigEntry<Color>[11];
+        private readonly ConfigEntry<bool>[] stateEnabledEntries = new ConfigEntry<bool>[EffectStateDefaults.StateCount];
+        private readonly ConfigEntry<Color>[] stateColorEntries = new ConfigEntry<Color>[EffectStateDefaults.StateCount];
 
         /// <summary>
         /// Each property reads entry.Value at call time rather than caching it, so a changed

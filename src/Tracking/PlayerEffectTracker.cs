@@ -162,7 +162,7 @@ namespace EffectTimer.Tracking
         {
             // A null or short buffer is left untouched, so the caller keeps whatever it held
             // before.
-            if (results == null || results.Length < 11)
+            if (results == null || results.Length < EffectStateDefaults.StateCount)
             {
                 return;
             }
@@ -170,7 +170,7 @@ namespace EffectTimer.Tracking
             // Every slot starts inactive, so the slots a sampler does not write this frame read as
             // off. For example, the frozen slot stays off while chilled, and two of the three
             // knockout-immunity slots always stay off.
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < EffectStateDefaults.StateCount; i++)
             {
                 results[i] = TimerSnapshot.Inactive;
             }
@@ -198,18 +198,18 @@ namespace EffectTimer.Tracking
 
             bool isLocal = Player == GameManager.LocalPlayerInfo;
 
-            results[0] = EvaluateSpeedBoost(isLocal, now, movement, moveSettings, itemSettings);
-            results[1] = EvaluateKnockedOut(isLocal, now, movement, hittable, moveSettings, itemSettings);
+            results[(int)EffectStateId.SpeedBoost] = EvaluateSpeedBoost(isLocal, now, movement, moveSettings, itemSettings);
+            results[(int)EffectStateId.KnockedOut] = EvaluateKnockedOut(isLocal, now, movement, hittable, moveSettings, itemSettings);
 
             EvaluateFrozenAndChilled(now, hittable, itemSettings, results);
 
-            results[4] = EvaluateBurning(hittable, itemSettings);
-            results[5] = EvaluateJumboBurger(itemSettings);
-            results[6] = EvaluateElectromagnetShield(isLocal, now, itemSettings);
+            results[(int)EffectStateId.Burning] = EvaluateBurning(hittable, itemSettings);
+            results[(int)EffectStateId.JumboBurger] = EvaluateJumboBurger(itemSettings);
+            results[(int)EffectStateId.ElectromagnetShield] = EvaluateElectromagnetShield(isLocal, now, itemSettings);
 
             EvaluateKnockoutImmunity(now, movement, moveSettings, results);
 
-            results[10] = EvaluateBurnProtection(now, movement, hittable, golfer, itemSettings);
+            results[(int)EffectStateId.BurnProtection] = EvaluateBurnProtection(now, movement, hittable, golfer, itemSettings);
         }
 
         private void TrackAuxiliarySignals(double now, Hittable hittable)
@@ -416,11 +416,11 @@ namespace EffectTimer.Tracking
 
             if (state == FrozenState.Frozen)
             {
-                results[2] = snapshot;
+                results[(int)EffectStateId.Frozen] = snapshot;
             }
             else if (state == FrozenState.Chilled)
             {
-                results[3] = snapshot;
+                results[(int)EffectStateId.Chilled] = snapshot;
             }
         }
 

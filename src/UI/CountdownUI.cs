@@ -67,18 +67,18 @@ namespace EffectTimer.UI
         /// Eleven aura slots indexed by the integer value of EffectStateId; a state whose value
         /// falls outside 0..10 gets the standard material instead of an aura.
         /// </summary>
-        private readonly Material[] neonAuraMaterials = new Material[11];
+        private readonly Material[] neonAuraMaterials = new Material[EffectStateDefaults.StateCount];
         /// <summary>
         /// Last underlay tint written to each aura slot, so SetColor is skipped when the tint is
         /// unchanged; -1 components act as a sentinel that no tint with components in the 0..1
         /// range can equal.
         /// </summary>
-        private readonly Color[] neonAuraTints = new Color[11];
+        private readonly Color[] neonAuraTints = new Color[EffectStateDefaults.StateCount];
 
         private Material iconStandardMaterial;
         private Material iconNeonCoreMaterial;
-        private readonly Material[] iconNeonAuraMaterials = new Material[11];
-        private readonly Color[] iconNeonAuraTints = new Color[11];
+        private readonly Material[] iconNeonAuraMaterials = new Material[EffectStateDefaults.StateCount];
+        private readonly Color[] iconNeonAuraTints = new Color[EffectStateDefaults.StateCount];
         /// <summary>
         /// Set before the load is attempted, so a failed load is not retried on every later
         /// capture; only Dispose clears it.

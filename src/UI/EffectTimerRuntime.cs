@@ -40,7 +40,7 @@ public sealed class EffectTimerRuntime : MonoBehaviour, IPostPostLateBUpdateCall
     /// One entry per EffectStateId, indexed by (int)state. It is reused every frame: the tracker's
     /// EvaluateAll fills it, then both presenters read it.
     /// </summary>
-    private readonly TimerSnapshot[] viewedSnapshots = new TimerSnapshot[11];
+    private readonly TimerSnapshot[] viewedSnapshots = new TimerSnapshot[EffectStateDefaults.StateCount];
 
     private const double ErrorLogCooldownSeconds = 10.0;
     /// <summary>

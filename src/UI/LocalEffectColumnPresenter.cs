@@ -54,9 +54,9 @@ public sealed class LocalEffectColumnPresenter
     /// Each array has one slot per EffectStateId, indexed by (int)state. A slot stays null before
     /// its set is created, or when instantiation returned null.
     /// </summary>
-    private readonly RadialWheelView?[] wheelViews = new RadialWheelView?[11];
-    private readonly TimerBarView?[] barViews = new TimerBarView?[11];
-    private readonly CountdownTimerView?[] countdownViews = new CountdownTimerView?[11];
+    private readonly RadialWheelView?[] wheelViews = new RadialWheelView?[EffectStateDefaults.StateCount];
+    private readonly TimerBarView?[] barViews = new TimerBarView?[EffectStateDefaults.StateCount];
+    private readonly CountdownTimerView?[] countdownViews = new CountdownTimerView?[EffectStateDefaults.StateCount];
 
     private RadialWheelTemplate? template;
     private TimerBarTemplate? barTemplate;
@@ -234,7 +234,7 @@ public sealed class LocalEffectColumnPresenter
         // not overlap.
         if (style == TimerDisplayStyle.Bar && renderCountdown && config.BarCountdownPosition == BarCountdownPosition.Tucked)
         {
-            styleItemHeight += 18f;
+            styleItemHeight += TimerBarView.TuckedExtraHeightRefPx;
         }
 
         float resolvedBaseY = localAnchorY;

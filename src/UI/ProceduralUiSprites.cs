@@ -47,9 +47,9 @@ public sealed class ProceduralUiSprites : IDisposable
             // With pixelsPerUnit equal to the texture size, the sprite is one unit wide. The left
             // and right borders both use sliceThickness while top and bottom use 0, so nine-slice
             // scaling stretches the middle horizontally and keeps the end caps intact.
-            const int texSize = 256;
+            const int texSize = LayoutMath.HighResCapsuleTextureSize;
             const float mathRadius = 126.5f;
-            const float sliceThickness = 125.44f;
+            const float sliceThickness = LayoutMath.HighResCapsuleBorderX;
 
             var tex = new Texture2D(texSize, texSize, TextureFormat.RGBA32, mipChain: true, linear: false);
             tex.name = "EffectTimer_Capsule256";
@@ -83,7 +83,7 @@ public sealed class ProceduralUiSprites : IDisposable
                 tex,
                 new Rect(0, 0, texSize, texSize),
                 new Vector2(0.5f, 0.5f),
-                pixelsPerUnit: texSize,
+                pixelsPerUnit: LayoutMath.HighResCapsulePixelsPerUnit,
                 extrude: 0,
                 meshType: SpriteMeshType.FullRect,
                 border: new Vector4(sliceThickness, 0, sliceThickness, 0));

@@ -81,20 +81,20 @@ namespace EffectTimer.UI
         /// One pool per display style. A frame is bracketed by BeginFrame on all three pools and by
         /// TrimUnusedAll, and views are drawn only from the pool that matches the current style.
         /// </summary>
-        private readonly TimerViewPool<RadialWheelView> wheelPool = new TimerViewPool<RadialWheelView>(maxPoolSize: 48);
-        private readonly TimerViewPool<TimerBarView> barPool = new TimerViewPool<TimerBarView>(maxPoolSize: 48);
-        private readonly TimerViewPool<CountdownTimerView> countdownPool = new TimerViewPool<CountdownTimerView>(maxPoolSize: 48);
+        private readonly TimerViewPool<RadialWheelView> wheelPool = new TimerViewPool<RadialWheelView>();
+        private readonly TimerViewPool<TimerBarView> barPool = new TimerViewPool<TimerBarView>();
+        private readonly TimerViewPool<CountdownTimerView> countdownPool = new TimerViewPool<CountdownTimerView>();
         // Reusable scratch buffers — the per-frame snapshot array is copied into
         // here after EvaluateAll(), and the active-states list is filled from it.
         // Reused on every frame to avoid allocating new arrays/lists per player.
-        private readonly TimerSnapshot[] evalBuffer = new TimerSnapshot[11];
+        private readonly TimerSnapshot[] evalBuffer = new TimerSnapshot[EffectStateDefaults.StateCount];
         /// <summary>
         /// Filled by CollectActiveStates and read by RenderPlayerSlots for the same player, so the
         /// two must run back to back before the next player refills it. Snapshots are indexed by
         /// the integer value of each EffectStateId, so every state value must stay below the
         /// evalBuffer length.
         /// </summary>
-        private readonly System.Collections.Generic.List<EffectStateId> activeStatesBuffer = new System.Collections.Generic.List<EffectStateId>(11);
+        private readonly System.Collections.Generic.List<EffectStateId> activeStatesBuffer = new System.Collections.Generic.List<EffectStateId>(EffectStateDefaults.StateCount);
         /// <summary>
         /// Capture version of the bar template the bar pool was built from, with -1 for no
         /// template; SetBarTemplate compares against it to detect in-place re-captures.
@@ -372,7 +372,7 @@ namespace EffectTimer.UI
 
             float localScale = config.LocalScale;
             // Example: LocalScale 1.5 with tucked text gives 27 px of extra height per row.
-            float countdownHeightRefPx = collapseCountdownText ? 18f * localScale : 0f;
+            float countdownHeightRefPx = collapseCountdownText ? TimerBarView.TuckedExtraHeightRefPx * localScale : 0f;
             float scaledWidthForOffset = localBaseSize.x * localScale;
             float scaledTimerBarHeight = localBaseSize.y * localScale;
             float scaledStepHeightForOffset = scaledTimerBarHeight + countdownHeightRefPx;
@@ -397,7 +397,7 @@ namespace EffectTimer.UI
             Vector3 localScreenPos = new Vector3(projected.x, projected.y + scaledLabelHeight * ctx.CanvasScale, projected.z);
 
             // Cull the entire local overhead stack if it would be completely off-screen.
-            float localCountdownHeightRefPxForCull = showIconsForCountdown ? 92f : 62f;
+            float localCountdownHeightRefPxForCull = showIconsForCountdown ? TimerBarView.SideLabelExtraLeftWithIconRefPx : TimerBarView.SideLabelExtraLeftRefPx;
             float localCountdownHeightForCull = shiftByCountdown ? (localCountdownHeightRefPxForCull * localScale) : 0f;
             if (IsCompletelyOffScreen(localScreenPos, activeStatesBuffer.Count, localDir, scaledWidthForOffset, scaledStepHeightForOffset, scaledSpacingForOffset, localCountdownHeightForCull, ctx.CanvasScale, ctx.Camera)) return;
 
@@ -488,7 +488,7 @@ namespace EffectTimer.UI
                 // scaleFactor 0.6 give 0.5, halving WorldSpacing. A base of 0.01 or less falls
                 // back to 1 rather than dividing by it.
                 float offsetScale = baseScale > 0.01f ? scaleFactor / baseScale : 1f;
-                float countdownHeightRefPx = collapseCountdownText ? 18f * scaleFactor : 0f;
+                float countdownHeightRefPx = collapseCountdownText ? TimerBarView.TuckedExtraHeightRefPx * scaleFactor : 0f;
 
                 float scaledWidth = remoteBaseSize.x * scaleFactor;
                 float scaledTimerBarHeight = remoteBaseSize.y * scaleFactor;
@@ -516,7 +516,7 @@ namespace EffectTimer.UI
                 // Both offsets are in reference pixels and are converted to screen pixels with the
                 // canvas scale.
                 Vector3 screenPos = new Vector3(projected.x + horizontalOffset * ctx.CanvasScale, projected.y + verticalOffset * ctx.CanvasScale, projected.z);
-                float countdownHeightRefPxForCull = showIconsForCountdown ? 92f : 62f;
+                float countdownHeightRefPxForCull = showIconsForCountdown ? TimerBarView.SideLabelExtraLeftWithIconRefPx : TimerBarView.SideLabelExtraLeftRefPx;
                 float countdownHeightForCull = shiftByCountdown ? (countdownHeightRefPxForCull * scaleFactor) : 0f;
                 // The cull tests the whole stack from its row count and scaled sizes, so a stack
                 // that is only partly visible is still drawn.
@@ -810,7 +810,7 @@ namespace EffectTimer.UI
         {
             // A point that fails the projection check with a 0.05 near limit is treated as off
             // screen.
-            if (!LayoutMath.IsValidProjectedScreenPoint(screenPos.x, screenPos.y, screenPos.z, 0.05f))
+            if (!LayoutMath.IsValidProjectedScreenPoint(screenPos.x, screenPos.y, screenPos.z, LayoutMath.MinProjectedDepth))
             {
                 return true;
             }
