@@ -53,15 +53,13 @@ namespace EffectTimer.Core
             }
 
             float effectiveMaxDuration = latchedMaxDuration > 0f ? latchedMaxDuration : maxDuration;
-            int displayedStars = syncedColoredStars;
-
-            if (displayedStars > 0)
+            if (syncedColoredStars > 0)
             {
                 // The code treats n stars as remaining time within [n - 1, n], also capped at the
                 // latched maximum. Example: an estimate of 4.6 s with 3 stars snaps down to 3 s;
                 // with 6 stars it rises to 5 s.
-                float minRemaining = Math.Max(0f, displayedStars - 1f);
-                float maxRemaining = Math.Min(effectiveMaxDuration, displayedStars);
+                float minRemaining = Math.Max(0f, syncedColoredStars - 1f);
+                float maxRemaining = Math.Min(effectiveMaxDuration, syncedColoredStars);
 
                 if (remainingSeconds < minRemaining)
                 {

@@ -30,12 +30,12 @@ namespace EffectTimer.Core
             double teeOffWindowSeconds,
             double now)
         {
-            if (isCoffeeEquipped || ((lastCoffeeUseTimestamp > double.MinValue / 2 && (now - lastCoffeeUseTimestamp) <= coffeeWindowSeconds)))
+            if (isCoffeeEquipped || (lastCoffeeUseTimestamp > double.MinValue / 2 && (now - lastCoffeeUseTimestamp) <= coffeeWindowSeconds))
             {
                 return SpeedBoostSource.Coffee;
             }
 
-            if (isTeeOff || ((teeOffStartTimestamp > double.MinValue / 2 && (now - teeOffStartTimestamp) <= teeOffWindowSeconds)))
+            if (isTeeOff || (teeOffStartTimestamp > double.MinValue / 2 && (now - teeOffStartTimestamp) <= teeOffWindowSeconds))
             {
                 return SpeedBoostSource.PerfectTeeOff;
             }
@@ -113,8 +113,6 @@ namespace EffectTimer.Core
                 return;
             }
 
-            float carriedDown;
-
             // Upgrade a tick-path estimate that predates the RPC. Apply the RPC duration
             // relative to the already-elapsed estimate time rather than the full duration: when the
             // effect replicates shortly before this overlay RPC lands, the full reset would add
@@ -138,7 +136,7 @@ namespace EffectTimer.Core
             }
 
             // Genuine refresh: carry the decayed remainder forward and add the new duration, capped.
-            carriedDown = 0f;
+            float carriedDown = 0f;
             // Example of the carry: 2 s left at an update 0.5 s ago plus a new 3 s seed gives 1.5
             // + 3 = 4.5, which is then capped at maxDur.
             if (hasSeededEstimate)
@@ -211,8 +209,7 @@ namespace EffectTimer.Core
                 // No visual call has seeded this effect, so the estimate guesses the coffee
                 // duration capped at maxDur, or maxDur when that duration is not positive. It is
                 // marked so that a call landing within 0.5 s can correct it.
-                float fallbackRemaining = coffeeDur > 0f ? Math.Min(coffeeDur, maxDur) : maxDur;
-                remainingSeconds = fallbackRemaining;
+                remainingSeconds = coffeeDur > 0f ? Math.Min(coffeeDur, maxDur) : maxDur;
                 hasSeededEstimate = true;
                 seededFromFallback = true;
                 fallbackSeedTimestamp = now;

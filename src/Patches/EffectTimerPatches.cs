@@ -125,9 +125,7 @@ namespace EffectTimer.Patches
                 return;
             }
 
-            EffectTimerRuntime runtime = EffectTimerRuntime.Instance;
-
-            runtime?.OnTemplateCaptured(__instance);
+            EffectTimerRuntime.Instance?.OnTemplateCaptured(__instance);
         }
 
         private static void TimerBarUiManager_Awake_Postfix(TimerBarUiManager __instance)
@@ -138,9 +136,7 @@ namespace EffectTimer.Patches
                 return;
             }
 
-            EffectTimerRuntime runtime = EffectTimerRuntime.Instance;
-
-            runtime?.OnTimerBarManagerCaptured(__instance);
+            EffectTimerRuntime.Instance?.OnTimerBarManagerCaptured(__instance);
         }
 
         private static void NameTagManager_Awake_Postfix(NameTagManager __instance)
@@ -150,9 +146,7 @@ namespace EffectTimer.Patches
                 return;
             }
 
-            EffectTimerRuntime runtime = EffectTimerRuntime.Instance;
-
-            runtime?.OnNameTagManagerCaptured(__instance);
+            EffectTimerRuntime.Instance?.OnNameTagManagerCaptured(__instance);
         }
 
         /// <summary>

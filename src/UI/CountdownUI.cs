@@ -532,13 +532,12 @@ namespace EffectTimer.UI
                 tintCache[index] = new Color(-1f, -1f, -1f, -1f);
             }
 
-            Color desired = new Color(tint.r, tint.g, tint.b, tint.a);
             // The shader property is written only when the tint differs from the last one stored
             // for this slot, so repeated Apply calls with a steady tint leave the material alone.
-            if (tintCache[index] != desired)
+            if (tintCache[index] != tint)
             {
-                tintCache[index] = desired;
-                material.SetColor(ShaderUtilities.ID_UnderlayColor, desired);
+                tintCache[index] = tint;
+                material.SetColor(ShaderUtilities.ID_UnderlayColor, tint);
             }
 
             return material;

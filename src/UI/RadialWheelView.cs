@@ -25,7 +25,7 @@ public sealed class RadialWheelView : StateTimerViewBase
     /// always differs.
     /// </summary>
     private float lastFillAmount = -1f;
-    private Color lastTint = new((float)-1, (float)-1, (float)-1, -1f);
+    private Color lastTint = new(-1f, -1f, -1f, -1f);
     private float lastScrimOpacity = -1f;
     private bool lastEffectiveIcons;
     /// <summary>
@@ -33,10 +33,6 @@ public sealed class RadialWheelView : StateTimerViewBase
     /// layout.
     /// </summary>
     private bool hasAppliedOverlayLayout;
-
-    public RadialWheelView()
-    {
-    }
 
     public void Initialize(Image wheelImage, UiVisibilityController visibility)
     {

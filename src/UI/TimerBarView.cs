@@ -27,7 +27,7 @@ public sealed class TimerBarView : StateTimerViewBase
     private Image frontFillOuter;
     private Image frontFillInner;
     private float lastFillAmount = -1f;
-    private Color lastTint = new((float)-1, (float)-1, (float)-1, -1f);
+    private Color lastTint = new(-1f, -1f, -1f, -1f);
     private CountdownTemplate countdownTemplate;
     private CountdownLabel countdownLabel;
     /// <summary>
@@ -36,10 +36,6 @@ public sealed class TimerBarView : StateTimerViewBase
     private BarCountdownPosition lastBarPosition = (BarCountdownPosition)(-1);
     private bool lastEffectiveIcons;
     private bool hasAppliedOverlayLayout;
-
-    public TimerBarView()
-    {
-    }
 
     public void Initialize(CanvasGroup group, Image fillMask, Image fillOuter, Image fillInner)
     {
@@ -88,7 +84,7 @@ public sealed class TimerBarView : StateTimerViewBase
             {
                 // Blend a little white into the outer rim, keeping the tint's alpha,
                 // so the ring stays visible as a subtle border.
-                Color whiteToned = new((float)1, (float)1, (float)1, tint.a);
+                Color whiteToned = new(1f, 1f, 1f, tint.a);
                 // For example, a tint of (1, 0, 0, 0.8) gives a rim of (1, 0.35, 0.35, 0.8).
                 this.frontFillOuter.color = Color.Lerp(tint, whiteToned, OuterRimWhiteBlend);
             }
