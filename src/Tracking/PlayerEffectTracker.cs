@@ -503,10 +503,10 @@ namespace EffectTimer.Tracking
                     break;
             }
 
-            // Passed to the immunity timer as a late tick while the knockout is still finishing.
-            bool lateTick = movement.KnockoutState == KnockoutState.Finishing;
+            // Passed to the immunity timer as recovering while the knockout is still finishing.
+            bool isRecovering = movement.KnockoutState == KnockoutState.Finishing;
 
-            results[(int)slot] = immunityTimer.Update(true, slot, lateTick, maxDuration, now);
+            results[(int)slot] = immunityTimer.Update(true, slot, isRecovering, maxDuration, now);
         }
 
         private TimerSnapshot EvaluateBurnProtection(double now, PlayerMovement movement, Hittable hittable, PlayerGolfer golfer, ItemSettings itemSettings)

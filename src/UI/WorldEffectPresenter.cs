@@ -29,8 +29,7 @@ namespace EffectTimer.UI
         private const float DefaultFadeEndDistance = 65f;
         /// <summary>
         /// Delay and duration feed ComputeWorldVisibility together with the time since the player
-        /// was last seen; the delay value is also reused as a vertical drop for the side anchor of
-        /// a seated player.
+        /// was last seen.
         /// </summary>
         private const float DefaultOcclusionDelay = 0.25f;
         private const float DefaultOcclusionDuration = 0.35f;
@@ -397,9 +396,9 @@ namespace EffectTimer.UI
             Vector3 localScreenPos = new Vector3(projected.x, projected.y + scaledLabelHeight * ctx.CanvasScale, projected.z);
 
             // Cull the entire local overhead stack if it would be completely off-screen.
-            float localCountdownHeightRefPxForCull = showIconsForCountdown ? TimerBarView.SideLabelExtraLeftWithIconRefPx : TimerBarView.SideLabelExtraLeftRefPx;
-            float localCountdownHeightForCull = shiftByCountdown ? (localCountdownHeightRefPxForCull * localScale) : 0f;
-            if (IsCompletelyOffScreen(localScreenPos, activeStatesBuffer.Count, localDir, scaledWidthForOffset, scaledStepHeightForOffset, scaledSpacingForOffset, localCountdownHeightForCull, ctx.CanvasScale, ctx.Camera)) return;
+            float localCountdownExtraLeftRefPx = showIconsForCountdown ? TimerBarView.SideLabelExtraLeftWithIconRefPx : TimerBarView.SideLabelExtraLeftRefPx;
+            float localCountdownExtraLeftForCull = shiftByCountdown ? (localCountdownExtraLeftRefPx * localScale) : 0f;
+            if (IsCompletelyOffScreen(localScreenPos, activeStatesBuffer.Count, localDir, scaledWidthForOffset, scaledStepHeightForOffset, scaledSpacingForOffset, localCountdownExtraLeftForCull, ctx.CanvasScale, ctx.Camera)) return;
 
             // The local stack is never faded by distance or occlusion, so alpha is fixed at 1 and
             // the scale is config.LocalScale alone.
@@ -509,18 +508,18 @@ namespace EffectTimer.UI
                 // the bar width and WorldSideOffset.
                 if (stackDir == StackDirection.Downward && effectiveRemoteStyle == TimerDisplayStyle.Bar)
                 {
-                    float scaledBarWidth = template.BaseSize.x * scaleFactor;
-                    horizontalOffset = LayoutMath.ComputeWorldSideBarOffsetX(scaledBarWidth, scaledWidth, config.WorldSideOffset);
+                    float scaledWheelWidth = template.BaseSize.x * scaleFactor;
+                    horizontalOffset = LayoutMath.ComputeWorldSideBarOffsetX(scaledWheelWidth, scaledWidth, config.WorldSideOffset);
                 }
 
                 // Both offsets are in reference pixels and are converted to screen pixels with the
                 // canvas scale.
                 Vector3 screenPos = new Vector3(projected.x + horizontalOffset * ctx.CanvasScale, projected.y + verticalOffset * ctx.CanvasScale, projected.z);
-                float countdownHeightRefPxForCull = showIconsForCountdown ? TimerBarView.SideLabelExtraLeftWithIconRefPx : TimerBarView.SideLabelExtraLeftRefPx;
-                float countdownHeightForCull = shiftByCountdown ? (countdownHeightRefPxForCull * scaleFactor) : 0f;
+                float countdownExtraLeftRefPx = showIconsForCountdown ? TimerBarView.SideLabelExtraLeftWithIconRefPx : TimerBarView.SideLabelExtraLeftRefPx;
+                float countdownExtraLeftForCull = shiftByCountdown ? (countdownExtraLeftRefPx * scaleFactor) : 0f;
                 // The cull tests the whole stack from its row count and scaled sizes, so a stack
                 // that is only partly visible is still drawn.
-                if (IsCompletelyOffScreen(screenPos, activeStatesBuffer.Count, stackDir, scaledWidth, scaledStepHeightForOffset, scaledSpacing, countdownHeightForCull, ctx.CanvasScale, ctx.Camera)) continue;
+                if (IsCompletelyOffScreen(screenPos, activeStatesBuffer.Count, stackDir, scaledWidth, scaledStepHeightForOffset, scaledSpacing, countdownExtraLeftForCull, ctx.CanvasScale, ctx.Camera)) continue;
 
                 // visibility.Alpha carries the distance and occlusion fade into every view of this
                 // player.
@@ -788,7 +787,7 @@ namespace EffectTimer.UI
             if (player.ActiveGolfCartSeat.IsValid() && player.HeadBone != null)
             {
                 // Seated: 0.25 units times the character scale below the head bone.
-                sideAnchor = player.HeadBone.position - Vector3.up * (DefaultOcclusionDelay * anchorScale);
+                sideAnchor = player.HeadBone.position - Vector3.up * (0.25f * anchorScale);
             }
             else
             {
