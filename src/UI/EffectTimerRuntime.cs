@@ -394,20 +394,20 @@ public sealed class EffectTimerRuntime : MonoBehaviour, IPostPostLateBUpdateCall
             var tracker = registry.GetOrCreate(viewedPlayer);
             tracker?.EvaluateAll(currentTime, viewedSnapshots);
 
-          if (shouldShowLocal)
-          {
-              localPresenter!.ForceHideAll(instant: true);
-          }
-          else
-          {
-              localPresenter!.UpdateView(viewedPlayer, tracker, viewedSnapshots);
-          }
+            if (shouldShowLocal)
+            {
+                localPresenter!.ForceHideAll(instant: true);
+            }
+            else
+            {
+                localPresenter!.UpdateView(viewedPlayer, tracker, viewedSnapshots);
+            }
         }
         else
         {
-          // With no player to view, the column fades out rather than vanishing.
-          localPresenter!.ForceHideAll(instant: false);
-      }
+            // With no player to view, the column fades out rather than vanishing.
+            localPresenter!.ForceHideAll(instant: false);
+        }
 
         // Null snapshots tell the world presenter that no viewed player was evaluated this frame.
         worldPresenter!.UpdateAll(viewedPlayer, viewedPlayer != null ? viewedSnapshots : null, shouldShowLocal, registry, currentTime);

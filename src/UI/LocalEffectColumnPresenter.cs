@@ -342,17 +342,17 @@ public sealed class LocalEffectColumnPresenter
         };
     }
 
-  /// <summary>
-  /// Creates one wheel per ordered state under the template's local parent. The flag is set even if
-  /// some instantiations returned null, so those slots are not retried until the views are
-  /// destroyed.
-  /// </summary>
-  private void EnsureWheelViews()
+    /// <summary>
+    /// Creates one wheel per ordered state under the template's local parent. The flag is set even if
+    /// some instantiations returned null, so those slots are not retried until the views are
+    /// destroyed.
+    /// </summary>
+    private void EnsureWheelViews()
     {
         if (wheelViewsCreated || !initialized || template is null || !template.IsValid)
         {
-          return;
-      }
+            return;
+        }
 
         for (int index = 0; index < EffectStateDefaults.OrderedStates.Length; index++)
         {
@@ -497,11 +497,11 @@ public sealed class LocalEffectColumnPresenter
         }
     }
 
-  /// <summary>
-  /// Each view is hidden instantly before its object is deactivated, so it is already in the hidden
-  /// state when its style becomes active again.
-  /// </summary>
-  private static void DeactivateViews<T>(T?[] views) where T : MonoBehaviour, IStateTimerView
+    /// <summary>
+    /// Each view is hidden instantly before its object is deactivated, so it is already in the hidden
+    /// state when its style becomes active again.
+    /// </summary>
+    private static void DeactivateViews<T>(T?[] views) where T : MonoBehaviour, IStateTimerView
     {
         for (int index = 0; index < views.Length; index++)
         {
